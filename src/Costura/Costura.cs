@@ -20,6 +20,35 @@ namespace Costura
         static Dictionary<string, string> assemblyNames = new Dictionary<string, string>();
         static Dictionary<string, string> symbolNames = new Dictionary<string, string>();
 
+        /// <summary>
+        /// Fills the name maps from this assembly's resources: "costura.<name>.dll" goes into
+        /// assemblyNames and "costura.<name>.pdb" into symbolNames under "<name>", either one
+        /// optionally ending in ".compressed".
+        /// </summary>
+        static AssemblyLoader()
+        {
+            foreach (var resourceName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
+            {
+                if (!resourceName.StartsWith("costura."))
+                {
+                    continue;
+                }
+                var name = resourceName.Substring("costura.".Length);
+                if (name.EndsWith(".compressed"))
+                {
+                    name = name.Substring(0, name.Length - ".compressed".Length);
+                }
+                if (name.EndsWith(".dll"))
+                {
+                    assemblyNames[name.Substring(0, name.Length - 4)] = resourceName;
+                }
+                else if (name.EndsWith(".pdb"))
+                {
+                    symbolNames[name.Substring(0, name.Length - 4)] = resourceName;
+                }
+            }
+        }
+
         static string CultureToString(System.Globalization.CultureInfo culture)
         {
             if (culture == null)
@@ -178,6 +207,29 @@ namespace Costura
 
             AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
         }
+    }
+}
+
+/// <summary>
+/// Attaches the loader when the plug-in assembly is first used, before any of its dependencies is needed.
+/// </summary>
+static class ModuleInitializer
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize()
+    {
+        Costura.AssemblyLoader.Attach();
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Declared here because net48 lacks it; the compiler only needs the name.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
 
