@@ -122,9 +122,11 @@ namespace MultiPlug.Ext.Vision.Tests
             Assert.Same(component, subscription.EventConsumer);
             Assert.Equal(1, subscriptionsUpdated);
 
-            // The same subscription again changes nothing; an empty list removes it.
+            // The same subscription again, or no list at all, changes nothing; an empty list removes it.
             string eventId = component.Event.Id;
             component.UpdateProperties(new CameraCaptureProperties { Index = 1, Subscriptions = new List<Subscription> { subscription } });
+            component.UpdateProperties(new CameraCaptureProperties { Index = 1 });
+            Assert.Same(subscription, Assert.Single(component.Subscriptions));
             Assert.Equal(1, subscriptionsUpdated);
             component.UpdateProperties(new CameraCaptureProperties { Index = 1, Subscriptions = new List<Subscription>() });
             Assert.Empty(component.Subscriptions);
@@ -138,6 +140,11 @@ namespace MultiPlug.Ext.Vision.Tests
             component.Event.Object.Update += thePayload => m_Sent.Add(thePayload);
             component.OnEvent(new Payload("trigger", new Pair[0]));
             Assert.Empty(m_Sent);
+
+            // The kept index again opens its camera.
+            component.UpdateProperties(new CameraCaptureProperties { Index = 1, Subscriptions = new List<Subscription>() });
+            component.OnEvent(new Payload("trigger", new Pair[0]));
+            Assert.Single(m_Sent);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Emgu.CV
 {
-    public class Capture
+    public class Capture : IDisposable
     {
         static readonly string[] m_ImageExtensions = { ".bmp", ".gif", ".jpeg", ".jpg", ".png" };
 
@@ -48,6 +48,13 @@ namespace Emgu.CV
             {
                 return new Mat(new Bitmap(image));
             }
+        }
+
+        /// <summary>
+        /// A camera folder holds no device or handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

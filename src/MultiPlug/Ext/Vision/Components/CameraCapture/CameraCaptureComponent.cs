@@ -87,12 +87,16 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
             bool bFireSubscriptionsUpdatedEvent = false;
 
             // If the camera fails to open, the index is left unchanged and the camera becomes
-            // null, so OnEvent skips every trigger. A later update with the same index tries the
-            // open again.
-            if (theModel.Index != Properties.Index)
+            // null, so OnEvent skips every trigger. A later update, with any index, tries the
+            // open again. The camera being replaced is released first.
+            if (theModel.Index != Properties.Index || m_Capture == null)
             {
                 try
                 {
+                    lock (m_ThreadLock)
+                    {
+                        m_Capture?.Dispose();
+                    }
                     m_Capture = new Capture(theModel.Index);
                     Properties.Index = theModel.Index;
                 }
@@ -124,9 +128,9 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                 bFireEventsUpdatedEvent = true;
             }
 
-            // Subscriptions are matched by Guid. The query is lazy and is enumerated by Count and
-            // by Except, both before the list is replaced.
-            IEnumerable<Subscription> subscriptionsToDelete = Properties.Subscriptions.Where(e => theModel.Subscriptions.Find(ne => ne.Guid == e.Guid) == null);
+            // Subscriptions are matched by Guid, and a null list leaves them as they are. The query
+            // is lazy and is enumerated by Count and by Except, both before the list is replaced.
+            IEnumerable<Subscription> subscriptionsToDelete = Properties.Subscriptions.Where(e => theModel.Subscriptions != null && theModel.Subscriptions.Find(ne => ne.Guid == e.Guid) == null);
 
             if (subscriptionsToDelete.Count() > 0)
             {
@@ -246,6 +250,15 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                                 {
                                     try
                                     {
+                                        // A file is queued for the sweep as soon as it is created,
+                                        // so one whose bytes fail to be written is swept too.
+                                        m_Captures.Add(new CameraCaptures
+                                        {
+                                            FilePath = sFilePath,
+                                            TimeStamp = DateTime.Now
+                                        }
+                                        );
+
                                         Bitmap bmp = frame.Bitmap;
                                         bmp.Save(dataStream, m_CodecInfo, m_EncoderParameters);
                                         
@@ -254,17 +267,13 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                                         byte[] bytes = dataStream.ToArray();
 
                                         fs.Write(bytes, 0, bytes.Length);
-
-                                        // A file is queued for the sweep only after its bytes were
-                                        // written.
-                                        m_Captures.Add(new CameraCaptures
-                                        {
-                                            FilePath = sFilePath,
-                                            TimeStamp = DateTime.Now
-                                        }
-                                        );
                                     }
-                                    catch { }// Meh Nothing to do
+                                    catch
+                                    {
+                                        // The error goes on to the outer catch, which writes it,
+                                        // so no url is sent for this file.
+                                        throw;
+                                    }
                                 }
                             }
 
