@@ -49,7 +49,7 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
 
         public CameraCaptureComponent(string theGuid)
         {
-            m_ErrorFilePath = Path.Combine(new string[] { AppDomain.CurrentDomain.BaseDirectory, "error.txt" });
+            m_ErrorFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "error.txt");
 
             m_Eventable = new CameraCaptureEventFire();
 
@@ -219,7 +219,7 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
             }
         }
         
-        public override void OnEvent(MultiPlug.Base.Exchange.Payload e)
+        public override void OnEvent(Payload e)
         {
             //Don't attempt to take a picture if it should be shutting down or the capture is invalid
             if (m_ShutdownFlag || m_Capture == null)
@@ -246,7 +246,7 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                             using (MemoryStream dataStream = new MemoryStream())
                             {
                                 string sFilePath = Path.Combine(Manager.Instance.CaptureFolder, sFileName);
-                                using (FileStream fs = new FileStream(sFilePath, FileMode.Create, System.IO.FileAccess.ReadWrite))
+                                using (FileStream fs = new FileStream(sFilePath, FileMode.Create, FileAccess.ReadWrite))
                                 {
                                     try
                                     {
@@ -309,7 +309,7 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                 w.WriteLine(Environment.NewLine + "-----------------------------------------------------------------------------" + Environment.NewLine);    
             }
 
-            System.Console.WriteLine("Vision Error: "+ s);
+            Console.WriteLine("Vision Error: "+ s);
         }
 
         /// <summary>
