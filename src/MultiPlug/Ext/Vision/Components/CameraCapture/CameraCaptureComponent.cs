@@ -248,32 +248,23 @@ namespace MultiPlug.Ext.Vision.Components.CameraCapture
                                 string sFilePath = Path.Combine(Manager.Instance.CaptureFolder, sFileName);
                                 using (FileStream fs = new FileStream(sFilePath, FileMode.Create, FileAccess.ReadWrite))
                                 {
-                                    try
+                                    // A file is queued for the sweep as soon as it is created,
+                                    // so one whose bytes fail to be written is swept too.
+                                    m_Captures.Add(new CameraCaptures
                                     {
-                                        // A file is queued for the sweep as soon as it is created,
-                                        // so one whose bytes fail to be written is swept too.
-                                        m_Captures.Add(new CameraCaptures
-                                        {
-                                            FilePath = sFilePath,
-                                            TimeStamp = DateTime.Now
-                                        }
-                                        );
+                                        FilePath = sFilePath,
+                                        TimeStamp = DateTime.Now
+                                    }
+                                    );
 
-                                        Bitmap bmp = frame.Bitmap;
-                                        bmp.Save(dataStream, m_CodecInfo, m_EncoderParameters);
+                                    Bitmap bmp = frame.Bitmap;
+                                    bmp.Save(dataStream, m_CodecInfo, m_EncoderParameters);
                                         
-                                        bmp.Dispose();
+                                    bmp.Dispose();
 
-                                        byte[] bytes = dataStream.ToArray();
+                                    byte[] bytes = dataStream.ToArray();
 
-                                        fs.Write(bytes, 0, bytes.Length);
-                                    }
-                                    catch
-                                    {
-                                        // The error goes on to the outer catch, which writes it,
-                                        // so no url is sent for this file.
-                                        throw;
-                                    }
+                                    fs.Write(bytes, 0, bytes.Length);
                                 }
                             }
 
